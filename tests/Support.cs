@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -28,4 +30,13 @@ static class Support {
    return output;
   }
  }
+}
+
+/// <summary>An account registered on the stand-in the way the registration dialog does it.</summary>
+sealed class Account {
+ static readonly Random Random = new Random();
+ public readonly string Name = Letters("t", 10), Character = Letters("Ninja", 8), Password = "SenhaForte1234";
+ static string Letters(string prefix, int n) { lock (Random) return prefix + new string(Enumerable.Range(0, n).Select(_ => (char)('a' + Random.Next(26))).ToArray()); }
+ public Dictionary<string, string> Form(string email = "jogador@syravex.example") { return new Dictionary<string, string> { { "action", "register" }, { "account", Name }, { "email", email }, { "password", Password }, { "character", Character }, { "vocation", "0" } }; }
+ public Dictionary<string, string> Register() { using (var bridge = new Bridge(Support.Temp())) return bridge.RegisterFromLauncher(Form()); }
 }

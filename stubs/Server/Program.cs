@@ -103,9 +103,9 @@ game.MapPost("/v1/accounts/register", (JsonElement b) =>
     var proof = SHA256.HashData(Encoding.UTF8.GetBytes(id + ":" + Field(b, "solution")));
     if (!challenges.TryRemove(id, out _) || proof[0] != 0 || proof[1] != 0) return Fail(400, "Desafio de cadastro invalido ou expirado. Tente novamente.");
     if (account.Length < 3 || Field(b, "password").Length < 12 || character.Length < 3) return Fail(400, "Dados da conta incompletos.");
-    if (characters.ContainsKey(character)) return Fail(409, "Este nome de personagem ja esta em uso.");
-    if (!accounts.TryAdd(account, Field(b, "password"))) return Fail(409, "Esta conta ja existe. Escolha outro nome.");
-    characters[character] = account;
+    if (accounts.ContainsKey(account)) return Fail(409, "Esta conta ja existe. Escolha outro nome.");
+    if (!characters.TryAdd(character, account)) return Fail(409, "Este nome de personagem ja esta em uso.");
+    accounts[account] = Field(b, "password");
     return Results.Json(new { message = "Conta " + account + " criada. Entre no jogo com " + character + "." });
 });
 game.MapPost("/v1/sessions", (JsonElement b) =>
