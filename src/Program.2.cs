@@ -36,7 +36,9 @@ internal static class SelfUpdate {
    // no update is needed.
    if (!System.Text.RegularExpressions.Regex.IsMatch(expected, "^[0-9a-f]{64}$") || size < 1 || size > 64L*1024*1024 || Core.HashFile(exe) == expected) return false;
    status("Atualizando o launcher para a versao " + Core.Text(launcher, "version") + "...");
-   Core.Download(Core.Remote(Core.Text(launcher, "url")), temp, size, null);
+   // The download overwrites a copy of this executable, so the new file keeps its mode (under Mono,
+   // the exec bit that Process.Start needs).
+   File.Copy(exe, temp, true); Core.Download(Core.Remote(Core.Text(launcher, "url")), temp, size, null);
    if (Core.HashFile(temp) != expected) throw new InvalidDataException("Launcher baixado nao confere.");
    // Never move the currently-running executable away before the replacement is usable.
    string old = exe + ".old"; if (File.Exists(old)) File.Delete(old);

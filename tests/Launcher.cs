@@ -35,5 +35,5 @@ sealed class Launcher : IDisposable {
   throw new TimeoutException("No line " + prefix + ". " + (File.Exists(error) ? File.ReadAllText(error) : ""));
  }
  public static void WaitFor(Func<bool> done, string what) { for (var i = 0; i < 600 && !done(); i++) System.Threading.Thread.Sleep(100); if (!done()) throw new TimeoutException(what); }
- public void Dispose() { try { Process.Kill(); Process.WaitForExit(); } catch (InvalidOperationException) { } }
+ public void Dispose() { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(); }
 }
