@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 public class CoreTests {
@@ -45,5 +50,29 @@ public class CoreTests {
   // The stored sequence raises the floor; the same sequence is accepted again.
   Assert.Throws<InvalidDataException>(() => ManifestTrust.Accept(Support.Envelope(Support.Manifest(1795277599, Support.Now + 3600)), true));
   ManifestTrust.Accept(newer, true);
+ }
+
+ sealed class Answer : HttpMessageHandler {
+  readonly Func<HttpResponseMessage> answer;
+  public Answer(Func<HttpResponseMessage> answer) { this.answer = answer; }
+  protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel) { return Task.FromResult(answer()); }
+ }
+
+ [Fact]
+ public void FetchRefusesOtherOriginsAndRetriesOnlyTransportErrors() {
+  var uri = new Uri("https://syravex.com/ghost-downloads/manifest.json"); var proxies = new List<bool>();
+  Func<Func<HttpResponseMessage>, Func<bool, HttpMessageHandler>> handlers = answer => useProxy => { proxies.Add(useProxy); return new Answer(answer); };
+  var ok = handlers(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}") });
+  Assert.Equal("{}", ManifestDownload.Fetch(uri, null, ok));
+  foreach (var other in new[] { "https://syravex.com:8443/ghost-downloads/manifest.json", "http://syravex.com/ghost-downloads/manifest.json", "https://syravex.example/ghost-downloads/manifest.json", "https://syravex.com/manifest.json", "https://a@syravex.com/ghost-downloads/manifest.json" })
+   Assert.Throws<InvalidDataException>(() => ManifestDownload.Fetch(new Uri(other), null, ok));
+  Assert.Equal(new[] { false }, proxies);
+  // An HTTP error is tried again through the proxy; an empty body is refused at once.
+  proxies.Clear(); var status = new List<string>();
+  var error = Assert.Throws<IOException>(() => ManifestDownload.Fetch(uri, status.Add, handlers(() => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable))));
+  Assert.IsType<HttpRequestException>(error.InnerException); Assert.Equal(new[] { false, true }, proxies); Assert.Equal("Conexao interrompida. Tentando novamente...", status[1]);
+  proxies.Clear();
+  Assert.Throws<InvalidDataException>(() => ManifestDownload.Fetch(uri, null, handlers(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(" ") })));
+  Assert.Equal(new[] { false }, proxies);
  }
 }

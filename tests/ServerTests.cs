@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
@@ -77,14 +78,32 @@ public class ServerTests {
   Assert.Equal(File.ReadAllText(Path.Combine(Support.Repo, "stubs", "news.json")), File.ReadAllText(Path.Combine(home, "launcher-news.json")));
  }
 
- [Fact]
- public void MinimapDownloadResumesPartialFile() {
-  // The catalog comes from the file store, as the changed-files path fetches it.
-  Support.NewHome(); var manifest = Core.VerifyManifest(Core.FetchManifestWithStatus(null), true); var root = Support.Temp();
+ /// <summary>The stand-in's manifest, and a client folder with its minimap catalog fetched from the
+ /// file store, as the changed-files path fetches it.</summary>
+ static Dictionary<string, object> StandIn(out string root) {
+  Support.NewHome(); var manifest = Core.VerifyManifest(Core.FetchManifestWithStatus(null), true); root = Support.Temp();
   var entry = ((IEnumerable)manifest["files"]).Cast<Dictionary<string, object>>().Single(f => Core.Text(f, "path") == "modules/game_minimap/hd-index.json");
   var catalog = Core.SafePath(root, "modules/game_minimap/hd-index.json"); Directory.CreateDirectory(Path.GetDirectoryName(catalog));
   Core.Download(Core.Remote(Core.Text(manifest, "file_store") + Core.Text(entry, "sha256")), catalog, Core.Number(entry, "size"), null);
-  var info = MinimapPackInfo.Read(manifest, root);
+  return manifest;
+ }
+
+ [Fact]
+ public void MinimapPackInfoRefusesPackThatDoesNotMatchItsCatalog() {
+  string root; var manifest = StandIn(out root); var pack = (Dictionary<string, object>)((Dictionary<string, object>)manifest["optional_assets"])["minimap_hd"];
+  var changes = new Dictionary<string, object> { { "entries", 1 }, { "png_bytes", Core.Number(pack, "png_bytes") + 1 }, { "prepared_bytes", Core.Number(pack, "prepared_bytes") - 1 }, { "url", "https://syravex.example/ghost-downloads/outro/map.zip" }, { "catalog_sha256", new string('0', 64) }, { "format", 2 } };
+  foreach (var change in changes) {
+   var saved = pack[change.Key]; pack[change.Key] = change.Value;
+   Assert.Throws<InvalidDataException>(() => MinimapPackInfo.Read(manifest, root));
+   pack[change.Key] = saved;
+  }
+  File.AppendAllText(Path.Combine(root, "modules", "game_minimap", "hd-index.json"), " ");
+  Assert.Throws<InvalidDataException>(() => MinimapPackInfo.Read(manifest, root));
+ }
+
+ [Fact]
+ public void MinimapDownloadResumesPartialFile() {
+  string root; var info = MinimapPackInfo.Read(StandIn(out root), root);
   var dir = Support.Temp(); string whole = Path.Combine(dir, "whole.zip"), part = Path.Combine(dir, "part.zip");
   MinimapPack.Download(info, whole, null);
   var bytes = File.ReadAllBytes(whole); var half = bytes.Length / 2;
@@ -96,5 +115,19 @@ public class ServerTests {
   bytes[0] ^= 1; File.WriteAllBytes(part, bytes.Take(half).ToArray());
   Assert.Throws<InvalidDataException>(() => MinimapPack.Download(info, part, null));
   Assert.False(File.Exists(part));
+ }
+
+ [Fact]
+ public void MinimapDownloadBacksOffOnNetworkFailuresButNotOnRefusals() {
+  var hash = new string('a', 64); var uri = new Uri("https://syravex.example/ghost-downloads/atlas-hd/packs/" + hash + "/map.zip"); var file = Path.Combine(Support.Temp(), "map.zip");
+  var delays = new List<int>(); var proxies = new List<bool>();
+  // Nothing listens on the discard port, so every attempt fails to connect.
+  var error = Assert.Throws<IOException>(() => ResumableMinimapDownload.Download(uri, hash, 1000, file, null, (u, proxy) => { proxies.Add(proxy); return (HttpWebRequest)WebRequest.Create("http://127.0.0.1:9/map.zip"); }, delays.Add, 1000, 5000));
+  Assert.IsType<MinimapTransferInterrupted>(error.InnerException);
+  Assert.Equal(new[] { 1000, 2000, 4000, 8000, 8000, 8000, 8000 }, delays);
+  Assert.Equal(new[] { false, true, false, true, false, true, false, true }, proxies);
+  delays.Clear();
+  Assert.Throws<InvalidDataException>(() => ResumableMinimapDownload.Download(uri, hash, 1000, file, null, (u, proxy) => (HttpWebRequest)WebRequest.Create("https://syravex.example/ghost-downloads/nada"), delays.Add, 1000, 5000));
+  Assert.Empty(delays);
  }
 }
