@@ -31,11 +31,11 @@ public class PlayTests {
   foreach (var file in Directory.GetFiles(Path.Combine(Support.Repo, "stubs", ".run", "client"))) File.Copy(file, Path.Combine(changed, Path.GetFileName(file)));
   File.AppendAllText(Path.Combine(changed, "SYRAVEX.exe.config"), "<!-- nova versao -->\n");
   try {
-   Support.Run(Path.Combine(Support.Repo, "stubs", "start"), "--client \"" + changed + "\"");
+   Support.StartStandIn("--client \"" + changed + "\"");
    using (var launcher = new Launcher(home, "--play")) { launcher.Process.StandardInput.Close(); launcher.Line("cliente encerrado"); }
    var next = Directory.GetDirectories(Path.Combine(data, "releases")).Single(d => d != release);
    Assert.Equal(File.ReadAllText(Path.Combine(changed, "SYRAVEX.exe.config")), File.ReadAllText(Path.Combine(next, "SYRAVEX.exe.config")));
    Assert.False(File.Exists(Path.Combine(data, "launcher-incremental-error.txt")));
-  } finally { Support.Run(Path.Combine(Support.Repo, "stubs", "start"), ""); }
+  } finally { Support.StartStandIn(""); }
  }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using Xunit;
 
 public class SelfUpdateTests {
- static readonly string Start = Path.Combine(Support.Repo, "stubs", "start");
  static void Bundle(string exe, string output) {
   Directory.CreateDirectory(Path.GetDirectoryName(output));
   Support.Run("mkbundle", "--simple -o \"" + output + "\" \"" + exe + "\" --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config");
@@ -19,14 +18,14 @@ public class SelfUpdateTests {
   Bundle(typeof(Core).Assembly.Location, launcher); Bundle(Path.Combine(work, "v158", "SYRAVEX.Launcher.exe"), offer);
   var original = Core.HashFile(launcher);
   try {
-   Support.Run(Start, "--launcher \"" + offer + "\" --launcher-version 0.15.6");
+   Support.StartStandIn("--launcher \"" + offer + "\" --launcher-version 0.15.6");
    using (var run = new Launcher(Support.Temp(), "", launcher)) {
     var error = Path.Combine(run.Data, "launcher-update-error.txt");
     Launcher.WaitFor(() => File.Exists(error), "the downgrade is refused");
     Assert.Contains("Downgrade do launcher recusado.", File.ReadAllText(error));
    }
    Assert.Equal(original, Core.HashFile(launcher)); Assert.False(File.Exists(launcher + ".old"));
-   Support.Run(Start, "--launcher \"" + offer + "\" --launcher-version 0.15.8");
+   Support.StartStandIn("--launcher \"" + offer + "\" --launcher-version 0.15.8");
    using (var run = new Launcher(Support.Temp(), "", launcher)) {
     Launcher.WaitFor(() => run.Process.HasExited, "the old launcher hands over and exits");
     Launcher.WaitFor(() => !File.Exists(launcher + ".old"), "the new launcher removes the .old copy");
@@ -34,6 +33,6 @@ public class SelfUpdateTests {
     var updated = Support.Run("pgrep", "-f -- \"^" + launcher + " --updated$\"").Trim();
     Process.GetProcessById(int.Parse(updated)).Kill();
    }
-  } finally { Support.Run(Start, ""); }
+  } finally { Support.StartStandIn(""); }
  }
 }

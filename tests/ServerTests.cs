@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Linq;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -22,7 +20,7 @@ public class ServerTests {
   Assert.Equal("0", again["ok"]); Assert.Equal("Esta conta ja existe. Escolha outro nome.", again["message"]);
  }
 
- /// <summary>Runs the stand-in client in root, one request a line, and returns its replies.</summary>
+ /// <summary>Starts the stand-in client in root; Ask sends it one line and reads its reply.</summary>
  static Process Client(string root) {
   return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Support.Repo, "stubs", ".run", "client", "SYRAVEX.exe") + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = root });
  }
@@ -59,13 +57,12 @@ public class ServerTests {
 
  [Fact]
  public void LoginTunnelCarriesBytesToTheGameServerAndBack() {
-  using (var bridge = new Bridge(Support.Temp()))
-  using (var tcp = new TcpClient()) {
-   bridge.Start(); tcp.Connect("127.0.0.1", 7271);
-   var sent = Encoding.ASCII.GetBytes("pacote de login"); var stream = tcp.GetStream(); stream.ReadTimeout = 15000; stream.Write(sent, 0, sent.Length);
-   var back = new byte[sent.Length]; int have = 0, n;
-   while (have < back.Length && (n = stream.Read(back, have, back.Length - have)) > 0) have += n;
-   Assert.Equal("pacote de login", Encoding.ASCII.GetString(back, 0, have));
+  var root = Support.Temp();
+  using (var bridge = new Bridge(root)) {
+   bridge.Start();
+   var client = Client(root); client.StandardOutput.ReadLine(); client.StandardOutput.ReadLine();
+   Assert.Equal("tunnel login: pacote de login", Ask(client, "tunnel login pacote de login"));
+   client.StandardInput.Close(); client.WaitForExit();
   }
  }
 

@@ -23,6 +23,8 @@ static class Support {
  }
  public static string Manifest(long sequence, long expires) { return Core.Json.Serialize(new { sequence, expires, version = "1.0.0" }); }
  public static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
+ /// <summary>Restarts the stand-in servers with these options (none: the default client, no launcher offer).</summary>
+ public static void StartStandIn(string options) { Run(Path.Combine(Repo, "stubs", "start"), options); }
  public static string Run(string file, string arguments) {
   using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Repo })) {
    var output = p.StandardOutput.ReadToEnd(); p.WaitForExit();

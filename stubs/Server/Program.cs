@@ -26,12 +26,12 @@ var levels = new List<object>(); var tiles = new Dictionary<string, byte[]>();
 for (var level = 0; level < 4; level++)
 {
     var keys = new Dictionary<string, object>();
-    for (var t = 0; t < 3; t++) { var png = Png.Tile(level, t); var sha = Png.Hex(SHA256.HashData(png)); tiles[sha] = png; keys[(32000 + t * 8) + "," + 32000 + "," + (7 - level)] = new object[] { sha, png.Length }; }
+    for (var t = 0; t < 3; t++) { var png = Png.Tile(level, t); var sha = Png.Sha(png); tiles[sha] = png; keys[(32000 + t * 8) + "," + 32000 + "," + (7 - level)] = new object[] { sha, png.Length }; }
     levels.Add(new { floor = 7 - level, tiles = keys });
 }
 var catalog = JsonSerializer.SerializeToUtf8Bytes(new { schema = 1, levels });
 var map = Zip(tiles.ToDictionary(p => "files/" + p.Key + ".png", p => p.Value));
-var mapSha = Png.Hex(SHA256.HashData(map));
+var mapSha = Png.Sha(map);
 blobs["/ghost-downloads/atlas-hd/packs/" + mapSha + "/map.zip"] = map;
 
 // The client release: every file of --client plus the minimap catalog.
@@ -39,15 +39,15 @@ var clientDir = Path.GetFullPath(options["client"]);
 var files = Directory.GetFiles(clientDir, "*", SearchOption.AllDirectories).ToDictionary(f => Path.GetRelativePath(clientDir, f).Replace('\\', '/'), File.ReadAllBytes);
 files["modules/game_minimap/hd-index.json"] = catalog;
 var archive = Zip(files);
-var archiveSha = Png.Hex(SHA256.HashData(archive));
+var archiveSha = Png.Sha(archive);
 blobs["/ghost-downloads/releases/" + archiveSha + "/client.zip"] = archive;
-foreach (var f in files.Values) blobs["/ghost-downloads/files/" + Png.Hex(SHA256.HashData(f))] = f;
+foreach (var f in files.Values) blobs["/ghost-downloads/files/" + Png.Sha(f)] = f;
 
 var sequence = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 var manifest = new Dictionary<string, object>
 {
     ["sequence"] = sequence, ["expires"] = sequence + 30 * 86400, ["version"] = "1.0.0",
-    ["files"] = files.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => new { path = p.Key, sha256 = Png.Hex(SHA256.HashData(p.Value)), size = p.Value.Length }).ToArray(),
+    ["files"] = files.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => new { path = p.Key, sha256 = Png.Sha(p.Value), size = p.Value.Length }).ToArray(),
     ["expanded_size"] = files.Values.Sum(f => (long)f.Length),
     ["archive_url"] = Downloads + "releases/" + archiveSha + "/client.zip", ["archive_sha256"] = archiveSha, ["archive_size"] = archive.Length,
     ["file_store"] = Downloads + "files/",
@@ -55,7 +55,7 @@ var manifest = new Dictionary<string, object>
     {
         minimap_hd = new
         {
-            format = 1, catalog_path = "modules/game_minimap/hd-index.json", catalog_sha256 = Png.Hex(SHA256.HashData(catalog)),
+            format = 1, catalog_path = "modules/game_minimap/hd-index.json", catalog_sha256 = Png.Sha(catalog),
             url = Downloads + "atlas-hd/packs/" + mapSha + "/map.zip", archive_sha256 = mapSha, archive_size = map.Length,
             entries = tiles.Count, png_bytes = tiles.Values.Sum(p => (long)p.Length), prepared_bytes = tiles.Values.Sum(p => 4L * ((p.Length + 2) / 3))
         }
@@ -63,7 +63,7 @@ var manifest = new Dictionary<string, object>
 };
 if (options.TryGetValue("launcher", out var launcherFile))
 {
-    var launcher = File.ReadAllBytes(launcherFile); var sha = Png.Hex(SHA256.HashData(launcher));
+    var launcher = File.ReadAllBytes(launcherFile); var sha = Png.Sha(launcher);
     blobs["/ghost-downloads/launcher/" + sha + "/SYRAVEX.Launcher"] = launcher;
     manifest["launcher"] = new { version = options["launcher-version"], sha256 = sha, size = launcher.Length, url = Downloads + "launcher/" + sha + "/SYRAVEX.Launcher" };
 }
@@ -161,6 +161,7 @@ record Order(string Owner, string Id, string Code, byte[] Png, int Points, int C
 static class Png
 {
     public static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
+    public static string Sha(byte[] b) => Hex(SHA256.HashData(b));
     /// <summary>A 512x512 tile whose pattern and colours depend on its level and index.</summary>
     public static byte[] Tile(int level, int index) => Encode(512, 512, (x, y) =>
     {
