@@ -258,10 +258,11 @@ internal class MainForm : Form {
   void CleanReleases(string keep){try{foreach(var d in new DirectoryInfo(Path.GetDirectoryName(keep)).GetDirectories().Where(d=>!string.Equals(d.FullName,Path.GetFullPath(keep),StringComparison.OrdinalIgnoreCase)).OrderByDescending(d=>d.LastWriteTimeUtc).Skip(1)){try{d.Delete(true);}catch{}}}catch{}}
   /// <summary>
   /// A release counts as valid only if every catalog file matches its size and hash. No other files
-  /// may exist except the client logs, the runtime session, graphics and minimap files, and
-  /// pix-*.png images with a 36-character name. Any other extra file forces a reinstall.
+  /// may exist except the client logs, the bridge's error log, the runtime session, graphics and
+  /// minimap files, and pix-*.png images with a 36-character name. Any other extra file forces a
+  /// reinstall.
   /// </summary>
-  bool Valid(string root,Dictionary<string,Dictionary<string,object>> files){if(!Directory.Exists(root))return false;foreach(var item in files){string p=Core.SafePath(root,item.Key);if(!File.Exists(p)||new FileInfo(p).Length!=Core.Number(item.Value,"size")||Core.HashFile(p)!=Core.Text(item.Value,"sha256"))return false;}foreach(var file in Directory.GetFiles(root,"*",SearchOption.AllDirectories)){string rel=file.Substring(root.Length+1).Replace('\\','/');if(!files.ContainsKey(rel)&&rel!="otclient.log"&&rel!="crashreport.log"&&rel!="data/syravex_runtime/session.lua"&&rel!="data/syravex_runtime/graphics.lua"&&rel!="data/syravex_runtime/minimap.lua"&&!Regex.IsMatch(rel,"^data/syravex_runtime/pix-[0-9a-f-]{36}\\.png$"))return false;}return true;}
+  bool Valid(string root,Dictionary<string,Dictionary<string,object>> files){if(!Directory.Exists(root))return false;foreach(var item in files){string p=Core.SafePath(root,item.Key);if(!File.Exists(p)||new FileInfo(p).Length!=Core.Number(item.Value,"size")||Core.HashFile(p)!=Core.Text(item.Value,"sha256"))return false;}foreach(var file in Directory.GetFiles(root,"*",SearchOption.AllDirectories)){string rel=file.Substring(root.Length+1).Replace('\\','/');if(!files.ContainsKey(rel)&&rel!="otclient.log"&&rel!="crashreport.log"&&rel!="bridge-error.txt"&&rel!="data/syravex_runtime/session.lua"&&rel!="data/syravex_runtime/graphics.lua"&&rel!="data/syravex_runtime/minimap.lua"&&!Regex.IsMatch(rel,"^data/syravex_runtime/pix-[0-9a-f-]{36}\\.png$"))return false;}return true;}
 
   /// <summary>
   /// The form is shrunk to fit the screen's working area but never enlarged, since factor is capped

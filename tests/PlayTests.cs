@@ -20,12 +20,17 @@ public class PlayTests {
    launcher.Send("action=pix_poll&order=" + order); Assert.StartsWith("bridge: ok=1&order=" + order, launcher.Line("bridge:"));
    launcher.Send("action=create_character&vocation=1&character=Segundo" + account.Character + credentials); Assert.StartsWith("bridge: ok=1&", launcher.Line("bridge:"));
    launcher.Send("action=logout"); Assert.Equal("bridge: ok=1", launcher.Line("bridge:"));
+   // Refused without a session: the bridge writes bridge-error.txt into the release.
+   launcher.Send("action=pix_poll&order=" + order); Assert.StartsWith("bridge: ok=0&", launcher.Line("bridge:"));
    launcher.Send("tunnel login ola mundo"); Assert.Equal("tunnel login: ola mundo", launcher.Line("tunnel login:"));
    launcher.Process.StandardInput.Close(); launcher.Line("cliente encerrado");
    release = Directory.GetDirectories(Path.Combine(data, "releases")).Single();
    Launcher.WaitFor(() => !File.Exists(Path.Combine(release, "data", "syravex_runtime", "session.lua")), "session.lua is removed");
    Assert.True(File.Exists(Path.Combine(release, "SYRAVEX.exe")));
   }
+  // The bridge's log does not make the next play reinstall the same release.
+  using (var launcher = new Launcher(home, "--play")) { launcher.Process.StandardInput.Close(); launcher.Line("cliente encerrado"); }
+  Assert.Equal(new[] { release }, Directory.GetDirectories(Path.Combine(data, "releases")));
   // The stand-in restarts with one client file changed: the next play fetches only that file.
   var changed = Support.Temp();
   foreach (var file in Directory.GetFiles(Path.Combine(Support.Repo, "stubs", ".run", "client"))) File.Copy(file, Path.Combine(changed, Path.GetFileName(file)));

@@ -43,7 +43,7 @@ public class ServerTests {
    Assert.Equal("bridge: ok=1", Ask(client, "action=logout"));
    // After logout the Pix calls have no session, and register is only for the launcher.
    Assert.StartsWith("bridge: ok=0&message=Solicitacao%20recusada", Ask(client, "action=pix_poll&order=" + order.Groups[1].Value));
-   Assert.StartsWith("bridge: ok=0&message=Solicitacao%20recusada", Ask(client, "action=register&vocation=0&character=Terceiro" + credentials));
+   Assert.Equal("bridge: ok=0&message=Crie%20sua%20conta%20no%20launcher%20com%20o%20cliente%20fechado.", Ask(client, "action=register&vocation=0&character=Terceiro" + credentials));
    client.StandardInput.Close(); client.WaitForExit();
    // A client with another token is refused.
    var session = Path.Combine(root, "data", "syravex_runtime", "session.lua");
