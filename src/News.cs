@@ -33,8 +33,8 @@ internal static class NewsFeed {
   if (items == null || items.Length < 1 || items.Length > 20) throw new InvalidDataException("Quantidade de notícias inválida.");
   var result = new List<NewsEntry>();
   var keys = new HashSet<string>(StringComparer.Ordinal);
-  foreach (var row0 in items) {
-   var row = row0 as Dictionary<string, object>;
+  foreach (var raw in items) {
+   var row = raw as Dictionary<string, object>;
    if (row == null) throw new InvalidDataException("Notícia inválida.");
    // Every field is required. Each is trimmed and checked against its own maximum length.
    var item = new NewsEntry { Id = Text(row, "id", 64), Date = Text(row, "date", 10), Category = Text(row, "category", 36), Title = Text(row, "title", 100), Summary = Text(row, "summary", 500), Url = SafeUrl(Text(row, "url", 1024)) };
