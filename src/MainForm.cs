@@ -340,7 +340,7 @@ internal class MainForm : Form {
   /// Cards are laid out for an 830-pixel page and scaled by the page's actual width. Earlier cards
   /// are removed and disposed before rebuilding.
   /// </summary>
-  void RenderNews(){float factor=(float)homePage.Width/830f;newsList.AutoScrollPosition=Point.Empty;foreach(var old in homePage.Controls.Cast<Control>().Where(c=>c.Name=="featuredNews").ToArray()){homePage.Controls.Remove(old);old.Dispose();}foreach(var old in newsList.Controls.Cast<Control>().ToArray()){newsList.Controls.Remove(old);old.Dispose();}
+  void RenderNews(){float factor=homePage.Width/830f;newsList.AutoScrollPosition=Point.Empty;foreach(var old in homePage.Controls.Cast<Control>().Where(c=>c.Name=="featuredNews").ToArray()){homePage.Controls.Remove(old);old.Dispose();}foreach(var old in newsList.Controls.Cast<Control>().ToArray()){newsList.Controls.Remove(old);old.Dispose();}
     // At most the first two items are featured on the home page.
     for(int i=0;i<Math.Min(2,newsItems.Count);i++){var item=newsItems[i];var card=new Panel{Name="featuredNews",Bounds=new Rectangle(i*425,386,405,128),BackColor=Theme.Card};homePage.Controls.Add(card);LabelAt(card,item.Category.ToUpperInvariant(),18,14,365,18,8,Theme.Gold,true);LabelAt(card,item.Title,18,38,365,46,12,Theme.Text,true);var b=new PremiumButton{Text="Saiba mais  →",Bounds=new Rectangle(10,88,385,32),BackColor=Theme.Card,ForeColor=Theme.Muted};b.Click+=delegate{SelectPage(true);};card.Controls.Add(b);if(Math.Abs(factor-1)>0.001f)card.Scale(new SizeF(factor,factor));}
     int y=0;foreach(var item in newsItems){

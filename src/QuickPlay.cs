@@ -30,7 +30,7 @@ public sealed class QuickPlayRequest {
   if (form.IsDisposed || ticks>=480) { Dispose(); return; }
   if (!shown || !ready()) return;
   // Disposing first makes start run at most once. The returned task is not awaited.
-  Dispose(); var ignored=start();
+  Dispose(); start();
  }
  public void Dispose() {
   // Safe to call repeatedly, from the close handler or from a tick.
