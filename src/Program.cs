@@ -1,16 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 /// <summary>
 /// A second launcher exits. One started with --updated waits up to 20 s for the old process to
 /// release the mutex, and an abandoned mutex counts as acquired.
 /// </summary>
-internal static class Program { [STAThread] static void Main(string[] args){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;SelfUpdate.CleanOld();bool owns;using(Mutex m=new Mutex(true,"Local\\SYRAVEXLauncher",out owns)){bool wait=!owns&&args.Contains("--updated");if(wait)try{owns=m.WaitOne(20000);}catch(AbandonedMutexException){owns=true;}if(!owns){MessageBox.Show("O launcher SYRAVEX ja esta aberto.");return;}Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new MainForm());}}}
+internal static class Program { [STAThread] static void Main(string[] args){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;SelfUpdate.CleanOld();bool owns;using(Mutex m=new Mutex(true,"Local\\SYRAVEXLauncher",out owns)){if(!owns&&args.Contains("--updated"))try{owns=m.WaitOne(20000);}catch(AbandonedMutexException){owns=true;}if(!owns){MessageBox.Show("O launcher SYRAVEX ja esta aberto.");return;}Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new MainForm());}}}
 internal static class SelfUpdate {
  static string Exe { get { return Process.GetCurrentProcess().MainModule.FileName; } }
  /// <summary>
@@ -25,16 +27,16 @@ internal static class SelfUpdate {
  public static bool Run(Action<string> status) {
   string exe = Exe, temp = exe + ".new";
   try {
-   var manifest = Core.FetchManifestWithStatus(status);
-   var self = ManifestTrust.Accept(manifest, true);
+   var envelope = Core.FetchManifestWithStatus(status);
+   var manifest = ManifestTrust.Accept(envelope, true);
    object launcherValue;
-   if (!self.TryGetValue("launcher", out launcherValue) || !(launcherValue is System.Collections.Generic.Dictionary<string, object>)) return false;
-   var launcher = (System.Collections.Generic.Dictionary<string, object>)launcherValue;
+   if (!manifest.TryGetValue("launcher", out launcherValue) || !(launcherValue is Dictionary<string, object>)) return false;
+   var launcher = (Dictionary<string, object>)launcherValue;
    ManifestTrust.CheckLauncher(launcher);
    string expected = Core.Text(launcher, "sha256"); long size = Core.Number(launcher, "size");
    // The hash must be lowercase hex. The size must be from 1 byte to 64 MiB. A matching hash means
    // no update is needed.
-   if (!System.Text.RegularExpressions.Regex.IsMatch(expected, "^[0-9a-f]{64}$") || size < 1 || size > 64L*1024*1024 || Core.HashFile(exe) == expected) return false;
+   if (!Regex.IsMatch(expected, "^[0-9a-f]{64}$") || size < 1 || size > 64L*1024*1024 || Core.HashFile(exe) == expected) return false;
    status("Atualizando o launcher para a versao " + Core.Text(launcher, "version") + "...");
    // The download overwrites a copy of this executable, so the new file keeps its mode (under Mono,
    // the exec bit that Process.Start needs).
