@@ -116,7 +116,7 @@ internal static class MinimapPack
     /// With at most 8 shards, the prepared pack can hold up to 4 GiB.
     /// </summary>
     private const long ShardLimit = 512L * 1024 * 1024;
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)] static extern uint GetShortPathName(string path, System.Text.StringBuilder output, uint size);
+    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)] static extern uint GetShortPathName(string path, StringBuilder output, uint size);
     public static void Atomic(string path, byte[] bytes) { var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(bytes, 0, bytes.Length); stream.Flush(true); } if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path); } finally { if (File.Exists(temp)) File.Delete(temp); } }
     /// <summary>
     /// The folder must be flat: it may not be a reparse point, may not contain subfolders, and may
@@ -172,9 +172,9 @@ internal static class MinimapPack
                 if (archive.Entries.Count != info.Files.Count) throw new InvalidDataException("Numero de imagens diferente.");
                 foreach (var entry in archive.Entries)
                 {
-                    // The upper 16 bits hold a Unix mode, and 61440/40960 is the file-type
+                    // The upper 16 bits hold a Unix mode, and 0xF000/0xA000 is the file-type
                     // mask/symlink type. Symlink entries are rejected.
-                    if (!Regex.IsMatch(entry.FullName, "\\Afiles/[0-9a-f]{64}\\.png\\z") || (entry.ExternalAttributes >> 16 & 61440) == 40960) throw new InvalidDataException("Arquivo de mapa invalido.");
+                    if (!Regex.IsMatch(entry.FullName, "\\Afiles/[0-9a-f]{64}\\.png\\z") || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Arquivo de mapa invalido.");
                     // Skips the "files/" prefix, which is 6 characters long.
                     string hash = entry.FullName.Substring(6, 64); long expected;
                     if (!info.Files.TryGetValue(hash, out expected) || entry.Length != expected || entries.ContainsKey(hash)) throw new InvalidDataException();
@@ -213,7 +213,7 @@ internal static class MinimapPack
     /// Each byte is written as a decimal \ddd escape, so any path bytes survive in Lua. For
     /// example, "A/" becomes "\065\047".
     /// </summary>
-    static string LuaBytes(byte[] bytes) { var s = new StringBuilder("\""); foreach (var b in bytes) s.Append('\\').Append(((int)b).ToString("D3")); return s.Append('"').ToString(); }
+    static string LuaBytes(byte[] bytes) { var s = new StringBuilder("\""); foreach (var b in bytes) s.Append('\\').Append(b.ToString("D3")); return s.Append('"').ToString(); }
     public static void Runtime(string root, bool enabled, string pack, string catalog)
     {
         var dir = Path.Combine(root, "data", "syravex_runtime"); Directory.CreateDirectory(dir); var text = "return {enabled=false}\n";
@@ -221,7 +221,7 @@ internal static class MinimapPack
         {
             // The short path is added first, but only if the call succeeded and the result fit in
             // the buffer. A return value at or above the capacity means it was truncated.
-            var dirs = new List<string>(); var builder = new System.Text.StringBuilder(32768); uint n = GetShortPathName(pack, builder, (uint)builder.Capacity); if (n > 0 && n < builder.Capacity) dirs.Add(builder.ToString()); dirs.Add(pack);
+            var dirs = new List<string>(); var builder = new StringBuilder(32768); uint n = GetShortPathName(pack, builder, (uint)builder.Capacity); if (n > 0 && n < builder.Capacity) dirs.Add(builder.ToString()); dirs.Add(pack);
             // Each path is emitted in both ANSI and UTF-8 bytes. For ASCII-only paths the two
             // match, and Distinct keeps one.
             var lua = new List<string>(); foreach (var d in dirs) { lua.Add(LuaBytes(Encoding.Default.GetBytes(d.Replace('\\', '/')))); lua.Add(LuaBytes(Encoding.UTF8.GetBytes(d.Replace('\\', '/')))); }
